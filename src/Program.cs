@@ -14,7 +14,8 @@ namespace DatabaseChecker
 {
     class Program
     {
-        public static string HospitalConnectionString = "Data Source=172.16.153.200; Initial Catalog=homis; User ID=sa; Password=<password>;";
+        public static string HospitalConnectionString = Environment.GetEnvironmentVariable("HOSPITAL_CONNECTION_STRING") ?? "Data Source=172.16.153.200; Initial Catalog=homis; User ID=sa; Password=<password>;";
+        public static string PostUserDataUrl = Environment.GetEnvironmentVariable("POST_USER_DATA_URL") ?? "https://reporting.example/spmsv2/api/ModuleBuilder/PostUserData";
         private static readonly HttpClient client = new HttpClient();
         static void Main(string[] args)
         {
@@ -29,19 +30,18 @@ namespace DatabaseChecker
 
                 // Wait() blocks the loop until every row is posted, so the monitoring send always
                 // finishes before the inventory send starts.
-                Task.Run(() => InsertToPGASviaAPI("select getdate() 'Date Checked','DRABENEX Migration Tool is Running' 'Status'", "Hospital Management.Migration Tool.Monitoring").Wait());
+                Task.Run(() => InsertToPGASviaAPI("select getdate() 'Date Checked','DRABENEX Migration Tool is Running' 'Status'", "Hospital Management.Migration Tool.Monitoring").Wait()).Wait();
 
-                // Compares only the hour, and the loop sleeps a full hour per pass, so the
-                // inventory runs on the pass that happens to land in the 23:00 hour. Because each
-                // pass also spends time on the sends, the start drifts later every hour, and a day
-                // can have no pass in that hour or have one that falls just after midnight.
+                // Compares only the hour; the loop starts one pass each hour, so the inventory runs
+                // on the pass in the 23:00 hour.
                 if (MinT.Hour == st.Hour)
                 {
-                    Task.Run(() => InsertToPGASviaAPI("exec usp_Phar_StockInventory  0,0,0", "Hospital Management.DRABENEX.Inventory").Wait());
+                    Task.Run(() => InsertToPGASviaAPI("exec usp_Phar_StockInventory  0,0,0", "Hospital Management.DRABENEX.Inventory").Wait()).Wait();
                 }
 
-                // Introduce a delay (e.g., 1 hour) before re-executing the tasks
-                Thread.Sleep(3600000); // 3600000 milliseconds = 1 hour
+                // Sleep until the same minute of the next hour, and not at all when the sends ran past it
+                TimeSpan delay = MinT.AddHours(1) - DateTime.Now;
+                if (delay > TimeSpan.Zero) Thread.Sleep(delay);
                 Console.WriteLine("[" + DateTime.Now + "] Re-Executing Tasks");
             }
         }
@@ -120,7 +120,7 @@ namespace DatabaseChecker
                 {
                     // formName is placed in the query string unescaped, so any spaces or dots in
                     // it go through as they are.
-                    string apiUrl = $"https://reporting.example/spmsv2/api/ModuleBuilder/PostUserData?formname={formName}&RecordID={recordId}";
+                    string apiUrl = $"{PostUserDataUrl}?formname={formName}&RecordID={recordId}";
                     var content = new StringContent(jsonData, Encoding.UTF8, "application/json");
                     HttpResponseMessage response = await httpClient.PostAsync(apiUrl, content);
                     // Makes non-2xx responses throw, so they are logged as failures together with
