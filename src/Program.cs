@@ -39,9 +39,10 @@ namespace DatabaseChecker
                     Task.Run(() => InsertToPGASviaAPI("exec usp_Phar_StockInventory  0,0,0", "Hospital Management.DRABENEX.Inventory").Wait()).Wait();
                 }
 
-                // Sleep until the same minute of the next hour, and not at all when the sends ran past it
-                TimeSpan delay = MinT.AddHours(1) - DateTime.Now;
-                if (delay > TimeSpan.Zero) Thread.Sleep(delay);
+                // Sleep until the same minute of the next hour (again if woken early), and not at all
+                // when the sends ran past it
+                TimeSpan delay;
+                while ((delay = MinT.AddHours(1) - DateTime.Now) > TimeSpan.Zero) Thread.Sleep(delay);
                 Console.WriteLine("[" + DateTime.Now + "] Re-Executing Tasks");
             }
         }
