@@ -35,7 +35,7 @@ namespace DatabaseChecker.Tests
             running.Add(Process.Start("python3", $"\"{Path.Combine(Path.GetDirectoryName(here), "..", "stubs", stub)}\" {port}"));
             for (int tries = 0; ; tries++)
             {
-            try
+                try
                 {
                     new TcpClient("127.0.0.1", port).Dispose();
                     return port;
