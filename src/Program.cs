@@ -21,7 +21,6 @@ namespace DatabaseChecker
         {
             DateTime buildDate = GetBuildDate();
             Console.WriteLine("[" + DateTime.Now + "] : IHOMS Inventory Migration Tool v1.0.0.0.1 Started... : [Build Date :" + buildDate + "]");
-            var CurrMin = 0;
             while (true)
             {
                 DateTime now = DateTime.Now;
@@ -59,8 +58,7 @@ namespace DatabaseChecker
         public static async Task InsertToPGASviaAPI(String query, string Table)
         {
             Console.WriteLine("[" + DateTime.Now + "] Sending Data to PGAS Server..");
-            DataTable dt = new DataTable();
-            dt = await QuerySqlAsync(query);
+            DataTable dt = await QuerySqlAsync(query);
             // A failed query has already been logged by QuerySqlAsync, which returns null, so
             // nothing is posted. An empty table also posts nothing.
             if (dt == null)
