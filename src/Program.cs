@@ -29,13 +29,13 @@ namespace DatabaseChecker
 
                 // Wait() blocks the loop until every row is posted, so the monitoring send always
                 // finishes before the inventory send starts.
-                Task.Run(() => InsertToPGASviaAPI("select getdate() 'Date Checked','DRABENEX Migration Tool is Running' 'Status'", "Hospital Management.Migration Tool.Monitoring").Wait()).Wait();
+                InsertToPGASviaAPI("select getdate() 'Date Checked','DRABENEX Migration Tool is Running' 'Status'", "Hospital Management.Migration Tool.Monitoring").Wait();
 
                 // Compares only the hour; the loop starts one pass each hour, so the inventory runs
                 // on the pass in the 23:00 hour.
                 if (MinT.Hour == st.Hour)
                 {
-                    Task.Run(() => InsertToPGASviaAPI("exec usp_Phar_StockInventory  0,0,0", "Hospital Management.DRABENEX.Inventory").Wait()).Wait();
+                    InsertToPGASviaAPI("exec usp_Phar_StockInventory  0,0,0", "Hospital Management.DRABENEX.Inventory").Wait();
                 }
 
                 // Sleep until the same minute of the next hour (again if woken early), and not at all
