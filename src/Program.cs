@@ -24,8 +24,8 @@ namespace DatabaseChecker
             while (true)
             {
                 DateTime now = DateTime.Now;
-                DateTime MinT = new DateTime(now.Year, now.Month, now.Day, now.Hour, now.Minute, 00);
-                DateTime st = new DateTime(now.Year, now.Month, now.Day, 23, 00, 00);
+                DateTime passStart = new DateTime(now.Year, now.Month, now.Day, now.Hour, now.Minute, 00);
+                DateTime inventoryTime = new DateTime(now.Year, now.Month, now.Day, 23, 00, 00);
 
                 // Wait() blocks the loop until every row is posted, so the monitoring send always
                 // finishes before the inventory send starts.
@@ -33,7 +33,7 @@ namespace DatabaseChecker
 
                 // Compares only the hour; the loop starts one pass each hour, so the inventory runs
                 // on the pass in the 23:00 hour.
-                if (MinT.Hour == st.Hour)
+                if (passStart.Hour == inventoryTime.Hour)
                 {
                     InsertToPGASviaAPI("exec usp_Phar_StockInventory  0,0,0", "Hospital Management.DRABENEX.Inventory").Wait();
                 }
@@ -41,7 +41,7 @@ namespace DatabaseChecker
                 // Sleep until the same minute of the next hour (again if woken early), and not at all
                 // when the sends ran past it
                 TimeSpan delay;
-                while ((delay = MinT.AddHours(1) - DateTime.Now) > TimeSpan.Zero) Thread.Sleep(delay);
+                while ((delay = passStart.AddHours(1) - DateTime.Now) > TimeSpan.Zero) Thread.Sleep(delay);
                 Console.WriteLine("[" + DateTime.Now + "] Re-Executing Tasks");
             }
         }
